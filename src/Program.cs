@@ -1,0 +1,161 @@
+using HtmlAgilityPack;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.IO;
+using System.Linq;
+
+namespace WorkshopParser
+{
+    internal class Program
+    {
+        private static void Main(string[] args)
+        {
+            Parse();
+        }
+
+
+        private static void Parse()
+        {
+            int l = 0;
+            int p = 0;
+            var web = new HtmlWeb();
+            string size = "";
+            var doc = web.Load("https://steamcommunity.com/workshop/browse/?appid=636480");
+            var pageCount = doc.DocumentNode.SelectSingleNode("//*[@id=\'profileBlock\']/div/div[2]/div[2]");
+            // Strips the leading range text and keeps only digits, so separators in the total
+            // vanish before parsing.
+            var text = string.Join("", pageCount.InnerText.Replace("Showing 1-30 of", "").ToCharArray().Where(char.IsDigit));
+            int pageCount1 = int.Parse(text);
+            // l counts items, not pages, and is compared with the parsed total, so the loop ends
+            // once that many items have been written.
+            while (l <= pageCount1)
+            {
+
+                p++;
+                // Rows 3 to 12 and columns 1 to 3 give thirty grid cells per page.
+                for (var row = 3; row < 13; row++)
+                {
+                    for (int col = 1; col < 4; col++)
+                    {
+                        string name, type, img, id, href, author;
+
+                        // Any failure reloads the page and retries the same cell with no limit, so
+                        // a missing cell never advances.
+                        while (true)
+                        {
+                            try
+                            {
+                                // The list page is fetched again for every cell, thirty loads per
+                                // page.
+                                var doc1 = web.Load("https://steamcommunity.com/workshop/browse/?appid=636480&p=" + p);
+                                HtmlNode style = doc1.DocumentNode.SelectSingleNode("//*[@id=\'profileBlock\']/div/div[" + row + "]/div[" + col + "]/a");
+                                href = style.Attributes["href"].Value;
+
+                                // The ID is every digit in the link, so digits elsewhere in the
+                                // URL join it.
+                                id = string.Join("", href.ToCharArray().Where(char.IsDigit));
+                                author = doc1.DocumentNode.SelectSingleNode(" //*[@id=\"profileBlock\"]/div/div[" + row + "]/div[" + col + "]/ div[2]/a").InnerText;
+                                type = doc1.DocumentNode.SelectSingleNode("//*[@id=\"profileBlock\"]/div/div[" + row + "]/div[" + col + "]/a[2]/div")
+                                    .InnerText.Replace("\'", "").Replace("C&amp;C", "").Replace("amp;", "").Replace("&quot;","");
+                                img = doc1.DocumentNode.SelectSingleNode("//*[@id=\"profileBlock\"]/div/div[" + row + "]/div[" + col + "]/a[1]/div/img").Attributes["src"].Value;
+                            }
+                            catch (Exception e)
+                            {
+                                continue;
+                            }
+                            break;
+                        }
+
+
+                        while (true)
+                        {
+                            // The detail page is loaded once; it is not refetched when a lookup
+                            // fails.
+                            var doc2 = web.Load(href);
+                            try
+                            {
+                                // Three layouts are tried in turn; if all fail, size keeps the
+                                // previous mod's value, since it is declared outside the loops.
+                                size = doc2.DocumentNode.SelectSingleNode("//*[@id=\"mainContents\"]/div[11]/div/div[2]/div[4]/div[2]/div[1]").InnerText;
+                            }
+                            catch (Exception ex)
+                            {
+                                try
+                                {
+                                    size = doc2.DocumentNode.SelectSingleNode("//*[@id=\"mainContents\"]/div[11]/div/div[2]/div[3]/div[2]/div[1]").InnerText;
+                                }
+                                catch (Exception ex2)
+                                {
+                                    try
+                                    {
+                                        size = doc2.DocumentNode.SelectSingleNode("//*[@id=\'mainContents\']/div[11]/div/div[2]/div[2]/div[2]/div[1]").InnerText;
+                                    }
+                                    catch (Exception ex3)
+                                    {
+                                    }
+
+                                }
+
+                            }
+
+                            try
+                            {
+                                name = doc2.DocumentNode.SelectSingleNode("//*[@id=\'mainContents\']/div[11]/div/div[2]/div[2]/div/a").InnerText;
+
+
+                            }
+                            catch (Exception ex)
+                            {
+                                try
+                                {
+                                    name = doc2.DocumentNode.SelectSingleNode("//*[@id=\"mainContents\"]/div[11]/div/div[2]/div[1]/div[1]/a").InnerText;
+
+                                }
+                                catch (Exception ex3)
+                                {
+                                    // A missing title falls back to the literal text none.
+                                    name = "none";
+                                }
+                            }
+                            break;
+                        }
+
+                        Console.Clear();
+                        Console.WriteLine(l + "/" + pageCount1);
+                        // Arguments go in as type then name, while the parameters are name then
+                        // type, so the two fields swap in the file.
+                        addtofile(type, name, size, img, id, author);
+                        l++;
+                    }
+                }
+            }
+
+
+        }
+        private static void addtofile(string name, string type, string size, string img, string id, string author)
+        {
+            Console.WriteLine("{0} {1} {2} {3} {4}", id, type, size, name, author);
+            // Each record ends with a comma and values are not escaped, so quotes in a title break
+            // the file.
+            string mod = "{\"name\":\"" + name + "\",\"type\":\"" + type + "\",\"size\":\"" + size + "\",\"img\":\"" + img + "\",\"id\":\"" + id + "\",\"author\":\"" + author + "\"},";
+            File.AppendAllText("mods.json", mod);
+        }
+        private static void ParseJson()
+        {
+
+            string tempJson = File.ReadAllText("mods.json");
+            // The file holds records with a trailing comma and no brackets, so it is wrapped in an
+            // object before parsing.
+            string Json = "{\"json\":" + tempJson + "}";
+
+            var json = JObject.Parse(Json);
+            MyJsonObject[] json1 = JsonConvert.DeserializeObject<MyJsonObject[]>(json["json"].ToString());
+            foreach (var f in json1)
+            {
+                Console.WriteLine("{0} {1} {2} {3}", f.name, f.type, f.size, f.id);
+            }
+            Console.ReadKey();
+        }
+    }
+}
