@@ -11,7 +11,14 @@ namespace WorkshopParser
     {
         private static void Main(string[] args)
         {
-            Parse();
+            if (args.Length > 0 && args[0] == "json")
+            {
+                ParseJson();
+            }
+            else
+            {
+                Parse();
+            }
         }
 
 
@@ -21,7 +28,8 @@ namespace WorkshopParser
             int p = 0;
             var web = new HtmlWeb();
             string size = "";
-            var doc = web.Load("https://steamcommunity.com/workshop/browse/?appid=636480");
+            string url = Environment.GetEnvironmentVariable("WORKSHOP_URL") ?? "https://steamcommunity.com/workshop/browse/?appid=636480";
+            var doc = web.Load(url);
             var pageCount = doc.DocumentNode.SelectSingleNode("//*[@id=\'profileBlock\']/div/div[2]/div[2]");
             // Strips the leading range text and keeps only digits, so separators in the total
             // vanish before parsing.
@@ -29,14 +37,15 @@ namespace WorkshopParser
             int pageCount1 = int.Parse(text);
             // l counts items, not pages, and is compared with the parsed total, so the loop ends
             // once that many items have been written.
-            while (l <= pageCount1)
+            while (l < pageCount1)
             {
 
                 p++;
-                // Rows 3 to 12 and columns 1 to 3 give thirty grid cells per page.
+                // Rows 3 to 12 and columns 1 to 3 give thirty grid cells per page; the cells stop
+                // once l reaches the total, as the last page holds fewer.
                 for (var row = 3; row < 13; row++)
                 {
-                    for (int col = 1; col < 4; col++)
+                    for (int col = 1; col < 4 && l < pageCount1; col++)
                     {
                         string name, type, img, id, href, author;
 
@@ -48,7 +57,7 @@ namespace WorkshopParser
                             {
                                 // The list page is fetched again for every cell, thirty loads per
                                 // page.
-                                var doc1 = web.Load("https://steamcommunity.com/workshop/browse/?appid=636480&p=" + p);
+                                var doc1 = web.Load(url + "&p=" + p);
                                 HtmlNode style = doc1.DocumentNode.SelectSingleNode("//*[@id=\'profileBlock\']/div/div[" + row + "]/div[" + col + "]/a");
                                 href = style.Attributes["href"].Value;
 
@@ -146,8 +155,8 @@ namespace WorkshopParser
 
             string tempJson = File.ReadAllText("mods.json");
             // The file holds records with a trailing comma and no brackets, so it is wrapped in an
-            // object before parsing.
-            string Json = "{\"json\":" + tempJson + "}";
+            // array inside an object before parsing; Json.NET takes the trailing comma.
+            string Json = "{\"json\":[" + tempJson + "]}";
 
             var json = JObject.Parse(Json);
             MyJsonObject[] json1 = JsonConvert.DeserializeObject<MyJsonObject[]>(json["json"].ToString());
