@@ -57,10 +57,10 @@ namespace WorkshopStub
                 {
                     page = Browse(int.Parse(request.QueryString["p"] ?? "1"));
                 }
-                var item = items.FirstOrDefault(i => i[0] == request.QueryString["id"]);
-                if (request.Url.AbsolutePath == "/sharedfiles/filedetails/" && item != null)
+                else if (request.Url.AbsolutePath == "/sharedfiles/filedetails/")
                 {
-                    page = Details(item);
+                    var item = items.FirstOrDefault(i => i[0] == request.QueryString["id"]);
+                    page = item == null ? null : Details(item);
                 }
                 context.Response.StatusCode = page == null ? 404 : 200;
                 byte[] body = Encoding.UTF8.GetBytes("<html><body>" + page + "</body></html>");
