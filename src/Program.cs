@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 
 namespace WorkshopParser
 {
@@ -33,7 +34,7 @@ namespace WorkshopParser
             var pageCount = doc.DocumentNode.SelectSingleNode("//*[@id=\'profileBlock\']/div/div[2]/div[2]");
             // Strips the leading range text and keeps only digits, so separators in the total
             // vanish before parsing.
-            var text = string.Join("", pageCount.InnerText.Replace("Showing 1-30 of", "").ToCharArray().Where(char.IsDigit));
+            var text = string.Join("", pageCount.InnerText.Split(" of ").Last().ToCharArray().Where(char.IsDigit));
             int pageCount1 = int.Parse(text);
             // l counts items, not pages, and is compared with the parsed total, so the loop ends
             // once that many items have been written.
@@ -49,8 +50,8 @@ namespace WorkshopParser
                     {
                         string name, type, img, id, href, author;
 
-                        // Any failure reloads the page and retries the same cell with no limit, so
-                        // a missing cell never advances.
+                        // A failed load reloads the page and retries the same cell; a page that
+                        // loads without the cell ends the scrape.
                         while (true)
                         {
                             try
@@ -59,6 +60,10 @@ namespace WorkshopParser
                                 // page.
                                 var doc1 = web.Load(url + "&p=" + p);
                                 HtmlNode style = doc1.DocumentNode.SelectSingleNode("//*[@id=\'profileBlock\']/div/div[" + row + "]/div[" + col + "]/a");
+                                if (style == null && web.StatusCode == HttpStatusCode.OK)
+                                {
+                                    return;
+                                }
                                 href = style.Attributes["href"].Value;
 
                                 // The ID is every digit in the link, so digits elsewhere in the
@@ -84,8 +89,8 @@ namespace WorkshopParser
                             var doc2 = web.Load(href);
                             try
                             {
-                                // Three layouts are tried in turn; if all fail, size keeps the
-                                // previous mod's value, since it is declared outside the loops.
+                                // Three layouts are tried in turn; if all fail, size is the literal
+                                // text none.
                                 size = doc2.DocumentNode.SelectSingleNode("//*[@id=\"mainContents\"]/div[11]/div/div[2]/div[4]/div[2]/div[1]").InnerText;
                             }
                             catch (Exception ex)
@@ -102,6 +107,7 @@ namespace WorkshopParser
                                     }
                                     catch (Exception ex3)
                                     {
+                                        size = "none";
                                     }
 
                                 }
@@ -145,9 +151,8 @@ namespace WorkshopParser
         private static void addtofile(string name, string type, string size, string img, string id, string author)
         {
             Console.WriteLine("{0} {1} {2} {3} {4}", id, type, size, name, author);
-            // Each record ends with a comma and values are not escaped, so quotes in a title break
-            // the file.
-            string mod = "{\"name\":\"" + name + "\",\"type\":\"" + type + "\",\"size\":\"" + size + "\",\"img\":\"" + img + "\",\"id\":\"" + id + "\",\"author\":\"" + author + "\"},";
+            // Each record ends with a comma; values are written as escaped JSON strings.
+            string mod = "{\"name\":" + JsonConvert.ToString(name) + ",\"type\":" + JsonConvert.ToString(type) + ",\"size\":" + JsonConvert.ToString(size) + ",\"img\":" + JsonConvert.ToString(img) + ",\"id\":" + JsonConvert.ToString(id) + ",\"author\":" + JsonConvert.ToString(author) + "},";
             File.AppendAllText("mods.json", mod);
         }
         private static void ParseJson()

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using WorkshopStub;
 using Xunit;
@@ -39,6 +40,26 @@ namespace WorkshopParser.Tests
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         }
 
+        // Runs the scrape against the stand-in serving the items file; a scrape that has not ended
+        // within a minute fails.
+        private static string Scrape(string folder, string items)
+        {
+            var server = new WorkshopServer(items);
+            server.Start();
+            Environment.SetEnvironmentVariable("WORKSHOP_URL", "http://localhost/workshop/browse/?appid=636480");
+            try
+            {
+                var run = Task.Run(() => RunMain(folder));
+                Assert.True(run.Wait(TimeSpan.FromMinutes(1)), "the scrape did not end");
+                return run.Result;
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WORKSHOP_URL", null);
+                server.Stop();
+            }
+        }
+
         [Fact]
         public void ListPrintsEachRecordOfModsJson()
         {
@@ -60,18 +81,7 @@ namespace WorkshopParser.Tests
             File.WriteAllLines(items, Enumerable.Range(1, 32).Select(i => (1000 + i) + "\tMod " + i + "\tauthor" + i
                 + "\t" + (i == 3 ? "" : "Maps") + "\t" + i + " MB"));
             File.AppendAllText(items, "1033\tC&C Bob's \"Big\" Tanks\tcarl\tUnits\t33 MB\n");
-            var server = new WorkshopServer(items);
-            server.Start();
-            Environment.SetEnvironmentVariable("WORKSHOP_URL", "http://localhost/workshop/browse/?appid=636480");
-            try
-            {
-                RunMain(folder);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("WORKSHOP_URL", null);
-                server.Stop();
-            }
+            Scrape(folder, items);
 
             var records = JArray.Parse("[" + File.ReadAllText(Path.Combine(folder, "mods.json")) + "]");
             Assert.Equal(Enumerable.Range(1001, 33).Select(id => id.ToString()), records.Select(r => (string)r["id"]));
@@ -80,6 +90,20 @@ namespace WorkshopParser.Tests
             Assert.Equal(" Bobs Big Tanks", (string)records[32]["name"]);
             Assert.Equal("none", (string)records[2]["type"]);
             Assert.Equal("3 MB", (string)records[2]["size"]);
+        }
+
+        [Fact]
+        public void ScrapeOfFewerThanThirtyItemsEndsAtTheirCount()
+        {
+            string folder = NewFolder();
+            string items = Path.Combine(folder, "items.tsv");
+            File.WriteAllLines(items, Enumerable.Range(1, 5).Select(i => (1000 + i) + "\tMod " + i + "\tauthor" + i + "\tMaps\t1 MB"));
+
+            string output = Scrape(folder, items);
+
+            var records = JArray.Parse("[" + File.ReadAllText(Path.Combine(folder, "mods.json")) + "]");
+            Assert.Equal(5, records.Count);
+            Assert.Contains("4/5\n", output);
         }
     }
 }
