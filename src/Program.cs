@@ -70,7 +70,7 @@ namespace WorkshopParser
                                 // URL join it.
                                 id = string.Join("", href.ToCharArray().Where(char.IsDigit));
                                 author = doc1.DocumentNode.SelectSingleNode(" //*[@id=\"profileBlock\"]/div/div[" + row + "]/div[" + col + "]/ div[2]/a").InnerText;
-                                type = doc1.DocumentNode.SelectSingleNode("//*[@id=\"profileBlock\"]/div/div[" + row + "]/div[" + col + "]/a[2]/div")
+                                name = doc1.DocumentNode.SelectSingleNode("//*[@id=\"profileBlock\"]/div/div[" + row + "]/div[" + col + "]/a[2]/div")
                                     .InnerText.Replace("\'", "").Replace("C&amp;C", "").Replace("amp;", "").Replace("&quot;","");
                                 img = doc1.DocumentNode.SelectSingleNode("//*[@id=\"profileBlock\"]/div/div[" + row + "]/div[" + col + "]/a[1]/div/img").Attributes["src"].Value;
                             }
@@ -116,7 +116,7 @@ namespace WorkshopParser
 
                             try
                             {
-                                name = doc2.DocumentNode.SelectSingleNode("//*[@id=\'mainContents\']/div[11]/div/div[2]/div[2]/div/a").InnerText;
+                                type = doc2.DocumentNode.SelectSingleNode("//*[@id=\'mainContents\']/div[11]/div/div[2]/div[2]/div/a").InnerText;
 
 
                             }
@@ -124,13 +124,13 @@ namespace WorkshopParser
                             {
                                 try
                                 {
-                                    name = doc2.DocumentNode.SelectSingleNode("//*[@id=\"mainContents\"]/div[11]/div/div[2]/div[1]/div[1]/a").InnerText;
+                                    type = doc2.DocumentNode.SelectSingleNode("//*[@id=\"mainContents\"]/div[11]/div/div[2]/div[1]/div[1]/a").InnerText;
 
                                 }
                                 catch (Exception ex3)
                                 {
-                                    // A missing title falls back to the literal text none.
-                                    name = "none";
+                                    // A missing type falls back to the literal text none.
+                                    type = "none";
                                 }
                             }
                             break;
@@ -138,9 +138,7 @@ namespace WorkshopParser
 
                         Console.Clear();
                         Console.WriteLine(l + "/" + pageCount1);
-                        // Arguments go in as type then name, while the parameters are name then
-                        // type, so the two fields swap in the file.
-                        addtofile(type, name, size, img, id, author);
+                        addtofile(name, type, size, img, id, author);
                         l++;
                     }
                 }
