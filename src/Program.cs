@@ -25,28 +25,28 @@ namespace WorkshopParser
 
         private static void Parse()
         {
-            int l = 0;
+            int written = 0;
             int p = 0;
             var web = new HtmlWeb();
             string size = "";
             string url = Environment.GetEnvironmentVariable("WORKSHOP_URL") ?? "https://steamcommunity.com/workshop/browse/?appid=636480";
             var doc = web.Load(url);
-            var pageCount = doc.DocumentNode.SelectSingleNode("//*[@id=\'profileBlock\']/div/div[2]/div[2]");
+            var totalNode = doc.DocumentNode.SelectSingleNode("//*[@id=\'profileBlock\']/div/div[2]/div[2]");
             // Strips the leading range text and keeps only digits, so separators in the total
             // vanish before parsing.
-            var text = string.Join("", pageCount.InnerText.Split(" of ").Last().ToCharArray().Where(char.IsDigit));
-            int pageCount1 = int.Parse(text);
-            // l counts items, not pages, and is compared with the parsed total, so the loop ends
+            var text = string.Join("", totalNode.InnerText.Split(" of ").Last().ToCharArray().Where(char.IsDigit));
+            int total = int.Parse(text);
+            // written counts items, not pages, and is compared with the parsed total, so the loop ends
             // once that many items have been written.
-            while (l < pageCount1)
+            while (written < total)
             {
 
                 p++;
-                // Rows 3 to 12 and columns 1 to 3 give thirty grid cells per page; the cells stop
-                // once l reaches the total, as the last page holds fewer.
+                // Rows 3 to 12 and columns 1 to 3 give thirty grid cells per page.
+                // The cells stop once written reaches the total, as the last page holds fewer.
                 for (var row = 3; row < 13; row++)
                 {
-                    for (int col = 1; col < 4 && l < pageCount1; col++)
+                    for (int col = 1; col < 4 && written < total; col++)
                     {
                         string name, type, img, id, href, author;
 
@@ -137,9 +137,9 @@ namespace WorkshopParser
                         }
 
                         Console.Clear();
-                        Console.WriteLine(l + "/" + pageCount1);
+                        Console.WriteLine(written + "/" + total);
                         addtofile(name, type, size, img, id, author);
-                        l++;
+                        written++;
                     }
                 }
             }
