@@ -58,21 +58,21 @@ namespace WorkshopParser
                             {
                                 // The list page is fetched again for every cell, thirty loads per
                                 // page.
-                                var doc1 = web.Load(url + "&p=" + p);
-                                HtmlNode style = doc1.DocumentNode.SelectSingleNode("//*[@id=\'profileBlock\']/div/div[" + row + "]/div[" + col + "]/a");
-                                if (style == null && web.StatusCode == HttpStatusCode.OK)
+                                var pageDoc = web.Load(url + "&p=" + p);
+                                HtmlNode link = pageDoc.DocumentNode.SelectSingleNode("//*[@id=\'profileBlock\']/div/div[" + row + "]/div[" + col + "]/a");
+                                if (link == null && web.StatusCode == HttpStatusCode.OK)
                                 {
                                     return;
                                 }
-                                href = style.Attributes["href"].Value;
+                                href = link.Attributes["href"].Value;
 
                                 // The ID is every digit in the link, so digits elsewhere in the
                                 // URL join it.
                                 id = string.Join("", href.ToCharArray().Where(char.IsDigit));
-                                author = doc1.DocumentNode.SelectSingleNode(" //*[@id=\"profileBlock\"]/div/div[" + row + "]/div[" + col + "]/ div[2]/a").InnerText;
-                                name = doc1.DocumentNode.SelectSingleNode("//*[@id=\"profileBlock\"]/div/div[" + row + "]/div[" + col + "]/a[2]/div")
+                                author = pageDoc.DocumentNode.SelectSingleNode(" //*[@id=\"profileBlock\"]/div/div[" + row + "]/div[" + col + "]/ div[2]/a").InnerText;
+                                name = pageDoc.DocumentNode.SelectSingleNode("//*[@id=\"profileBlock\"]/div/div[" + row + "]/div[" + col + "]/a[2]/div")
                                     .InnerText.Replace("\'", "").Replace("C&amp;C", "").Replace("amp;", "").Replace("&quot;","");
-                                img = doc1.DocumentNode.SelectSingleNode("//*[@id=\"profileBlock\"]/div/div[" + row + "]/div[" + col + "]/a[1]/div/img").Attributes["src"].Value;
+                                img = pageDoc.DocumentNode.SelectSingleNode("//*[@id=\"profileBlock\"]/div/div[" + row + "]/div[" + col + "]/a[1]/div/img").Attributes["src"].Value;
                             }
                             catch (Exception e)
                             {
@@ -86,24 +86,24 @@ namespace WorkshopParser
                         {
                             // The detail page is loaded once; it is not refetched when a lookup
                             // fails.
-                            var doc2 = web.Load(href);
+                            var itemDoc = web.Load(href);
                             try
                             {
                                 // Three layouts are tried in turn; if all fail, size is the literal
                                 // text none.
-                                size = doc2.DocumentNode.SelectSingleNode("//*[@id=\"mainContents\"]/div[11]/div/div[2]/div[4]/div[2]/div[1]").InnerText;
+                                size = itemDoc.DocumentNode.SelectSingleNode("//*[@id=\"mainContents\"]/div[11]/div/div[2]/div[4]/div[2]/div[1]").InnerText;
                             }
                             catch (Exception ex)
                             {
                                 try
                                 {
-                                    size = doc2.DocumentNode.SelectSingleNode("//*[@id=\"mainContents\"]/div[11]/div/div[2]/div[3]/div[2]/div[1]").InnerText;
+                                    size = itemDoc.DocumentNode.SelectSingleNode("//*[@id=\"mainContents\"]/div[11]/div/div[2]/div[3]/div[2]/div[1]").InnerText;
                                 }
                                 catch (Exception ex2)
                                 {
                                     try
                                     {
-                                        size = doc2.DocumentNode.SelectSingleNode("//*[@id=\'mainContents\']/div[11]/div/div[2]/div[2]/div[2]/div[1]").InnerText;
+                                        size = itemDoc.DocumentNode.SelectSingleNode("//*[@id=\'mainContents\']/div[11]/div/div[2]/div[2]/div[2]/div[1]").InnerText;
                                     }
                                     catch (Exception ex3)
                                     {
@@ -116,7 +116,7 @@ namespace WorkshopParser
 
                             try
                             {
-                                type = doc2.DocumentNode.SelectSingleNode("//*[@id=\'mainContents\']/div[11]/div/div[2]/div[2]/div/a").InnerText;
+                                type = itemDoc.DocumentNode.SelectSingleNode("//*[@id=\'mainContents\']/div[11]/div/div[2]/div[2]/div/a").InnerText;
 
 
                             }
@@ -124,7 +124,7 @@ namespace WorkshopParser
                             {
                                 try
                                 {
-                                    type = doc2.DocumentNode.SelectSingleNode("//*[@id=\"mainContents\"]/div[11]/div/div[2]/div[1]/div[1]/a").InnerText;
+                                    type = itemDoc.DocumentNode.SelectSingleNode("//*[@id=\"mainContents\"]/div[11]/div/div[2]/div[1]/div[1]/a").InnerText;
 
                                 }
                                 catch (Exception ex3)
@@ -162,8 +162,8 @@ namespace WorkshopParser
             string Json = "{\"json\":[" + tempJson + "]}";
 
             var json = JObject.Parse(Json);
-            MyJsonObject[] json1 = JsonConvert.DeserializeObject<MyJsonObject[]>(json["json"].ToString());
-            foreach (var f in json1)
+            MyJsonObject[] mods = JsonConvert.DeserializeObject<MyJsonObject[]>(json["json"].ToString());
+            foreach (var f in mods)
             {
                 Console.WriteLine("{0} {1} {2} {3}", f.name, f.type, f.size, f.id);
             }
